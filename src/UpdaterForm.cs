@@ -80,8 +80,7 @@ namespace Launcher
             // Panel events restyle the picture, which must be the panel's first child.
             if (sender is Panel)
             {
-                Panel pan = (Panel)sender;
-                con = pan.Controls[0];
+                con = con.Controls[0];
             }
 
             // The 90x90 sprite sits in a 30x30 panel. X offset 0 is the normal frame, -30 hover
@@ -95,8 +94,7 @@ namespace Launcher
 
             if (sender is Panel)
             {
-                Panel pan = (Panel)sender;
-                con = pan.Controls[0];
+                con = con.Controls[0];
             }
 
             con.Location = new Point(-30, con.Location.Y);
@@ -108,8 +106,7 @@ namespace Launcher
 
             if (sender is Panel)
             {
-                Panel pan = (Panel)sender;
-                con = pan.Controls[0];
+                con = con.Controls[0];
             }
 
             con.Location = new Point(0, con.Location.Y);
@@ -121,8 +118,7 @@ namespace Launcher
 
             if (sender is Panel)
             {
-                Panel pan = (Panel)sender;
-                con = pan.Controls[0];
+                con = con.Controls[0];
             }
 
             // The pointer is still over the button on release, so this returns to the hover frame.
